@@ -146,15 +146,15 @@ namespace Garrino.Efir.Communication
 
 			_callDuration.Start();
 
-			using (var rqStream = request.GetRequestStream())
-			{
-				EncodingHelper.EncodeParams(_params.GetAsDictionary(), _reqEncoding, rqStream);
-			}
-			
 			var statusCode = HttpStatusCode.OK;
 
 			try
 			{
+				using (var rqStream = request.GetRequestStream())
+				{
+					EncodingHelper.EncodeParams(_params.GetAsDictionary(), _reqEncoding, rqStream);
+				}
+
 				var rspData = new byte[BufferSizeBytes];
 				var offset = 0;
 
@@ -231,13 +231,13 @@ namespace Garrino.Efir.Communication
 
 			WebRequest request = _requestFactory(alias, asmxName, action);
 			request.ContentType = _contentHeader;
-			using (var stream = request.GetRequestStream())
-			{
-				EncodingHelper.EncodeParams(_params.GetAsDictionary(), _reqEncoding, stream);
-			}
-
 			try
 			{
+				using (var stream = request.GetRequestStream())
+				{
+					EncodingHelper.EncodeParams(_params.GetAsDictionary(), _reqEncoding, stream);
+				}
+
 				// Returns at once; rspCallback continues the call later, with the call's state
 				// carried in a new CallCtx.
 				request.BeginGetResponse(rspCallback, new CallCtx

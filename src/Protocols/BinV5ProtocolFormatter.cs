@@ -209,7 +209,7 @@ namespace Garrino.Efir.Communication.Protocols
             // looking for begining marker
             if (buffer[offs] == PacketStartMarker)
             {   // skip PacketStartMarker and parse packet header
-                var header = _enc.GetString(buffer, offs + 1, headerLen).Split(new[] { PacketFieldsSeparator, (char)0 });
+                var header = _enc.GetString(buffer, offs + 1, headerLen - 1).Split(new[] { PacketFieldsSeparator, (char)0 });
                 if (header.Length >= 3)
                 {
                     _windowNumber = UInt32.Parse(header[0], NumberStyles.HexNumber);
