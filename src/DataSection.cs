@@ -60,7 +60,7 @@ namespace Garrino.Efir.Communication
 				_isValuesUpdated    = false;
 			}
 
-			return _valuesAsDictionary;
+			return _valuesAsDictionary ?? new SortedList<string, string>();
 		}
 
 		#endregion
@@ -149,7 +149,7 @@ namespace Garrino.Efir.Communication
 		public int RowCount
 		{
 			// Derived from the flat list: 6 values in 2 columns give 3 rows.
-			get { return ValuesCount / _columnsCount; }
+			get { return _columnsCount == 0 ? 0 : ValuesCount / _columnsCount; }
 		}
 
 		public string GetData(int rowIndex, int columnIndex)

@@ -107,7 +107,7 @@ namespace Garrino.Efir.Communication
 		public byte[] Response
 		{
 			get { return _requestedData; }
-			protected set { _requestedData = null; }
+			protected set { _requestedData = value; }
 		}
 
 		public TimeSpan CallDuration
@@ -204,6 +204,7 @@ namespace Garrino.Efir.Communication
 			}
 			catch (WebException ex)
 			{
+				if (ex.Response != null) ex.Response.Close();
 				throw new Exception(string.Format("Webservice {0}/{1} calling error: {2}.", asmxName, action, ex.Status), ex);
 			}
 			catch (Exception ex)
@@ -287,6 +288,7 @@ namespace Garrino.Efir.Communication
 			}
 			catch (WebException ex)
 			{
+				if (ex.Response != null) ex.Response.Close();
 				AsyncException = new Exception(string.Format("Webservice {0}/{1} calling error: {2}.",
 																AsmxName,
 																Action, 

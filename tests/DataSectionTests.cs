@@ -80,6 +80,9 @@ public class DataSectionTests
 		odd.AddValue("n");
 		Assert.StartsWith("Данных в секции оказалось 1, что является нечетным числом.", Assert.Throws<Exception>(() => odd.HasValue("n")).Message);
 
-		Assert.Null(new DataSection("Empty").GetAsDictionary());
+		var empty = new DataSection("Empty");
+		Assert.False(empty.HasValue("n"));
+		Assert.Equal("", empty["n"]);
+		Assert.Equal(0, empty.DataValuesCount);
 	}
 }

@@ -133,6 +133,14 @@ public class ProtocolTests
 		f.ParseFirstPacket(new BinProtocolBuffer(Enc.GetBytes("\x02" + "1;2\0ab"), "in"), parsed, out cause, out rest);
 		Assert.Equal(ClosingCause.BadCommandHeader, cause);
 
+		// Fields that are no hex number or packet type are a bad header too.
+		foreach (var header in new[] { "\x02" + "zz;2;1\0", "\x02" + "1;zz;1\0", "\x02" + "1;2;Big\0" })
+		{
+			f.ParseFirstPacket(new BinProtocolBuffer(Enc.GetBytes(header + "ab"), "in"), parsed, out cause, out rest);
+			Assert.Equal(ClosingCause.BadCommandHeader, cause);
+			Assert.Equal(header, Enc.GetString(rest));
+		}
+
 		f.ParseFirstPacket(new BinProtocolBuffer(Enc.GetBytes(new string('1', 31)), "in"), parsed, out cause, out rest);
 		Assert.Equal(ClosingCause.IllegalCommandPacket, cause);
 		Assert.Null(rest);

@@ -50,7 +50,7 @@ public class WebServiceContextTests : IDisposable
 		return port;
 	}
 
-	WebServiceContext Context(int port)
+	WebServiceContext Context(int port, bool withParameters = true)
 	{
 		var ctx = new WebServiceContext((alias, asmx, method) =>
 		{
@@ -58,6 +58,7 @@ public class WebServiceContextTests : IDisposable
 			rq.Method = "POST";
 			return rq;
 		});
+		if (!withParameters) return ctx;
 		ctx.AddParameter("name", "Иван");
 		ctx.AddParameter("id", "7");
 		return ctx;
@@ -85,6 +86,12 @@ public class WebServiceContextTests : IDisposable
 		Assert.Equal("ответ", Win1251.GetString(ctx.Response));
 		Assert.False(ctx.NullResult);
 		Assert.InRange(ctx.CallDuration, TimeSpan.FromMilliseconds(15), TimeSpan.FromSeconds(10));
+
+		// A method without parameters posts an empty form.
+		ctx = Context(_port, false);
+		ctx.CallService("site", "Svc.asmx", "List");
+		Assert.Equal("", _receivedBody);
+		Assert.Equal("ответ", Win1251.GetString(ctx.Response));
 	}
 
 	[Fact]

@@ -79,15 +79,15 @@ namespace Garrino.Efir.Communication.Protocols
 
 				var extractionSplitted = extraction.Split(new[] { PacketFieldsSeparator, '\x00' });
 				if (extractionSplitted.Length >= 3) {
-					_windowNumber = uint.Parse(extractionSplitted[0], NumberStyles.HexNumber);
-					_packetDataLen = int.Parse(extractionSplitted[1], NumberStyles.HexNumber);
+					if (!uint.TryParse(extractionSplitted[0], NumberStyles.HexNumber, null, out _windowNumber)
+					    || !int.TryParse(extractionSplitted[1], NumberStyles.HexNumber, null, out _packetDataLen))
+						return false;
 					if (_packetDataLen < 0) {
 						_packetDataLen = 0;
 						return false;
 					}
-					_packetType = (EfirPacketType)Enum.Parse(typeof(EfirPacketType), extractionSplitted[2]);
 
-					return true;
+					return Enum.TryParse(extractionSplitted[2], out _packetType);
 				}
 			}
 			return false;

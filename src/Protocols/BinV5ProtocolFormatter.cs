@@ -31,6 +31,7 @@ namespace Garrino.Efir.Communication.Protocols
         public const int MaxPacketHeaderLen = 30;
 
         private const int UnzipBuffLenBytes = 65536;
+        private const int MaxUnzippedLenBytes = 1024 * UnzipBuffLenBytes;
         private const byte PacketStartMarker = 2; // STX
         private const char PacketFieldsSeparator = ';';
         private const byte SectionHeaderStartMarker = 3; // STS
@@ -176,7 +177,8 @@ namespace Garrino.Efir.Communication.Protocols
         /// <param name="buff">buffer</param>
         /// <param name="offs">offset into the buffer</param>
         /// <param name="parsedSections">new sections from the packet</param>
-        private void ParsePacketBody(byte[] buff, int offs, IList<DataSection> parsedSections)
+        /// <returns>false when the zipped body unpacks to MaxUnzippedLenBytes or more</returns>
+        private bool ParsePacketBody(byte[] buff, int offs, IList<DataSection> parsedSections)
         {
             if (_packetType == EfirPacketType.Zipped)
             {
@@ -190,7 +192,11 @@ namespace Garrino.Efir.Communication.Protocols
                     {
                         unzippedLen += bytes;
                         if (package.Length - unzippedLen == 0)
-                            Array.Resize<byte>(ref package, package.Length + UnzipBuffLenBytes);
+                        {
+                            if (package.Length >= MaxUnzippedLenBytes)
+                                return false;
+                            Array.Resize<byte>(ref package, package.Length * 2);
+                        }
                     }
                 } // using decompressedStream
 
@@ -198,6 +204,7 @@ namespace Garrino.Efir.Communication.Protocols
             }
             else
                 ParseBody(buff, offs, _packetDataLen, parsedSections);
+            return true;
         } // ParsePacketBody()
 
         private bool ParsePacketHeader(Byte[] buffer, int offs, int headerLen)
@@ -212,16 +219,16 @@ namespace Garrino.Efir.Communication.Protocols
                 var header = _enc.GetString(buffer, offs + 1, headerLen - 1).Split(new[] { PacketFieldsSeparator, (char)0 });
                 if (header.Length >= 3)
                 {
-                    _windowNumber = UInt32.Parse(header[0], NumberStyles.HexNumber);
-                    _packetDataLen = Int32.Parse(header[1], NumberStyles.HexNumber);
+                    if (!UInt32.TryParse(header[0], NumberStyles.HexNumber, null, out _windowNumber)
+                        || !Int32.TryParse(header[1], NumberStyles.HexNumber, null, out _packetDataLen))
+                        return false;
                     if (_packetDataLen < 0)
                     {
                         _packetDataLen = 0;
                         return false;
                     }
-                    _packetType = (EfirPacketType)Enum.Parse(typeof(EfirPacketType), header[2]);
 
-                    return true;
+                    return Enum.TryParse(header[2], out _packetType);
                 }
             }
 
@@ -286,7 +293,8 @@ namespace Garrino.Efir.Communication.Protocols
                     if (buff.EmptyBufferIndex - emptyIndexLast < packetDataLen)
                         break; // we get not enough data
 
-                    ParsePacketBody(buff.Buffer, emptyIndexLast, parsedSections);
+                    if (!ParsePacketBody(buff.Buffer, emptyIndexLast, parsedSections))
+                        sessionClosingCause = ClosingCause.IllegalCommandPacket;
                     emptyIndexLast += packetDataLen;
                     _packetParsingPart = PacketPart.Head;
                     break;
