@@ -19,28 +19,28 @@ namespace Garrino.Efir.Communication
 		/// </summary>
 		public static void EncodeParams(IEnumerable<KeyValuePair<string, string>> parmColl, Encoding enc, Stream stmOut)
 		{
-			bool flag = true;
-			byte[] bytes = enc.GetBytes("&");
-			byte[] bytes2 = enc.GetBytes("=");
-			foreach (KeyValuePair<string, string> current in parmColl)
+			bool first = true;
+			byte[] separatorBytes = enc.GetBytes("&");
+			byte[] equalsBytes = enc.GetBytes("=");
+			foreach (KeyValuePair<string, string> param in parmColl)
 			{
-				if (!flag)
+				if (!first)
 				{
-					stmOut.Write(bytes, 0, bytes.Length);
+					stmOut.Write(separatorBytes, 0, separatorBytes.Length);
 				}
 				else
 				{
-					flag = false;
+					first = false;
 				}
-				byte[] array = EncodingHelper.UrlEncodeToBytes(current.Key, enc);
-				if (array != null)
+				byte[] encoded = UrlEncodeToBytes(param.Key, enc);
+				if (encoded != null)
 				{
-					stmOut.Write(array, 0, array.Length);
-					stmOut.Write(bytes2, 0, bytes2.Length);
-					array = EncodingHelper.UrlEncodeToBytes(current.Value, enc);
-					if (array != null)
+					stmOut.Write(encoded, 0, encoded.Length);
+					stmOut.Write(equalsBytes, 0, equalsBytes.Length);
+					encoded = UrlEncodeToBytes(param.Value, enc);
+					if (encoded != null)
 					{
-						stmOut.Write(array, 0, array.Length);
+						stmOut.Write(encoded, 0, encoded.Length);
 					}
 				}
 			}
@@ -49,7 +49,7 @@ namespace Garrino.Efir.Communication
 		public static byte[] EncodeParams(IEnumerable<KeyValuePair<string, string>> parmColl, Encoding enc)
 		{
 			MemoryStream memoryStream = new MemoryStream();
-			EncodingHelper.EncodeParams(parmColl, enc, memoryStream);
+			EncodeParams(parmColl, enc, memoryStream);
 			return memoryStream.ToArray();
 		}
 
@@ -60,7 +60,7 @@ namespace Garrino.Efir.Communication
 				return null;
 			}
 			// The escaped bytes are pure ASCII, so decoding them as ASCII gives the escaped text.
-			return Encoding.ASCII.GetString(EncodingHelper.UrlEncodeToBytes(str, e));
+			return Encoding.ASCII.GetString(UrlEncodeToBytes(str, e));
 		}
 
 		public static byte[] UrlEncodeToBytes(string str, Encoding e)
@@ -70,16 +70,16 @@ namespace Garrino.Efir.Communication
 				return null;
 			}
 			byte[] bytes = e.GetBytes(str);
-			return EncodingHelper.UrlEncodeBytesToBytesInternal(bytes, 0, bytes.Length, false);
+			return UrlEncodeBytesToBytesInternal(bytes, 0, bytes.Length, false);
 		}
 
 		private static char IntToHex(int n)
 		{
 			if (n <= 9)
 			{
-				return (char)(n + 48);
+				return (char)(n + '0');
 			}
-			return (char)(n - 10 + 97);
+			return (char)(n - 10 + 'a');
 		}
 
 		private static bool IsSafe(char ch)
@@ -111,52 +111,52 @@ namespace Garrino.Efir.Communication
 		/// </summary>
 		public static byte[] UrlEncodeBytesToBytesInternal(byte[] bytes, int offset, int count, bool alwaysCreateReturnValue)
 		{
-			int num = 0;
-			int num2 = 0;
+			int cSpaces = 0;
+			int cUnsafe = 0;
 			for (int i = 0; i < count; i++)
 			{
-				char c = (char)bytes[offset + i];
-				if (c == ' ')
+				char ch = (char)bytes[offset + i];
+				if (ch == ' ')
 				{
-					num++;
+					cSpaces++;
 				}
 				else
 				{
-					if (!EncodingHelper.IsSafe(c))
+					if (!IsSafe(ch))
 					{
-						num2++;
+						cUnsafe++;
 					}
 				}
 			}
-			if (!alwaysCreateReturnValue && num == 0 && num2 == 0)
+			if (!alwaysCreateReturnValue && cSpaces == 0 && cUnsafe == 0)
 			{
 				return bytes;
 			}
-			byte[] array = new byte[count + num2 * 2];
-			int num3 = 0;
+			byte[] expandedBytes = new byte[count + cUnsafe * 2];
+			int pos = 0;
 			for (int j = 0; j < count; j++)
 			{
 				byte b = bytes[offset + j];
-				char c2 = (char)b;
-				if (EncodingHelper.IsSafe(c2))
+				char ch = (char)b;
+				if (IsSafe(ch))
 				{
-					array[num3++] = b;
+					expandedBytes[pos++] = b;
 				}
 				else
 				{
-					if (c2 == ' ')
+					if (ch == ' ')
 					{
-						array[num3++] = 43;
+						expandedBytes[pos++] = (byte)'+';
 					}
 					else
 					{
-						array[num3++] = 37;
-						array[num3++] = (byte)EncodingHelper.IntToHex(b >> 4 & 15);
-						array[num3++] = (byte)EncodingHelper.IntToHex((int)(b & 15));
+						expandedBytes[pos++] = (byte)'%';
+						expandedBytes[pos++] = (byte)IntToHex(b >> 4 & 15);
+						expandedBytes[pos++] = (byte)IntToHex(b & 15);
 					}
 				}
 			}
-			return array;
+			return expandedBytes;
 		}
 	}
 }
