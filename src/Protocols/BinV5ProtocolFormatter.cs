@@ -113,44 +113,44 @@ namespace Garrino.Efir.Communication.Protocols
 
         private static byte[] FormatPacketBodyFrom(IList<IDataSectionResult> sections)
         {
-            var BodyLen = 0;
+            var bodyLen = 0;
             var sectionHeaders = new byte[sections.Count][];
             for (int i = 0; i < sections.Count; ++i)
             {
-                var sec = (DataSection)sections[i];
+                var sec = sections[i];
                 sectionHeaders[i] = CreateSectionHeader(sec.Name, sec.ColumnsCount);
-                BodyLen += sectionHeaders[i].Length;
+                bodyLen += sectionHeaders[i].Length;
                 foreach (string dataValue in sec.Values)
                 {
                     if (string.IsNullOrEmpty(dataValue))
                     {
-                        ++BodyLen;
+                        ++bodyLen;
                         continue;
                     }
                     
-                    BodyLen += _enc.GetByteCount(dataValue) + 1;
+                    bodyLen += _enc.GetByteCount(dataValue) + 1;
                 }
             }
             
-            var FormattedPacket = new byte[BodyLen];
+            var formattedBody = new byte[bodyLen];
             var offset = 0;
             for (int i = 0; i < sections.Count; ++i)
             {
                 var sectionHeader = sectionHeaders[i];
-                Buffer.BlockCopy(sectionHeader, 0, FormattedPacket, offset, sectionHeader.Length);
+                Buffer.BlockCopy(sectionHeader, 0, formattedBody, offset, sectionHeader.Length);
                 offset += sectionHeader.Length;
-                foreach (string dataValue in ((DataSection)sections[i]).Values)
+                foreach (string dataValue in sections[i].Values)
                 {
                     if (!string.IsNullOrEmpty(dataValue))
                     {
-                        var len = _enc.GetBytes(dataValue, 0, dataValue.Length, FormattedPacket, offset);
+                        var len = _enc.GetBytes(dataValue, 0, dataValue.Length, formattedBody, offset);
                         offset += len;
                     }
-                    FormattedPacket[offset++] = 0;
+                    formattedBody[offset++] = 0;
                 }
             }
 
-            return FormattedPacket;
+            return formattedBody;
         } // FormatPacketBodyFrom()
 
         private static byte[] CreateSectionHeader(string sectionName, int numberColumns)
