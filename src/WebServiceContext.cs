@@ -116,7 +116,7 @@ namespace Garrino.Efir.Communication
 			{
 				// Returns zero before any call, and stops a stopwatch that is still running before
 				// reading it.
-				if (_callDuration == null) return TimeSpan.FromSeconds(0);
+				if (_callDuration == null) return TimeSpan.Zero;
 				if (_callDuration.IsRunning)
 				{
 					_callDuration.Stop();
